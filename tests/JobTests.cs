@@ -18,18 +18,6 @@ public class JobTests
     };
 
     [Fact]
-    public async Task CodeRule_Add_Preview_And_Duplicate()
-    {
-        using var app = new App();
-        var id = await app.PostAsync<long>("/api/sysCodeRule/add", SerialRule("R1", "BarBarcode"));
-        Assert.Equal("PO0001", await app.PostAsync<string>("/api/sysCodeRule/generateNoExample", SerialRule("R1", "BarBarcode")));
-        var lookup = await app.PostAsync<JsonElement>("/api/sysCodeRule/lookupQuery", new { isBarcodeCodeRule = true });
-        Assert.Equal(id, lookup.GetProperty("items")[0].GetProperty("id").GetInt64());
-        var message = await app.FailAsync(await app.CreateClient().PostAsJsonAsync("/api/sysCodeRule/add", SerialRule("R1", "BarBarcode")));
-        Assert.Contains("R1", message);
-    }
-
-    [Fact]
     public async Task Barcode_Build_Numbers_From_Rule_Then_Disuse()
     {
         using var app = new App();

@@ -31,14 +31,15 @@ public abstract class LanvirexBaseService<T> where T : EntityBase, new()
     [HttpPost("add")]
     public virtual async Task<long> AddAsync(T input)
     {
-        OnBeforeAdd(input);
-        input.Id = input.Id == 0 ? YitIdHelper.NextId() : input.Id;
-        input.CreateTime = DateTime.Now;
-        input.CreateUserId = CurUserId;
-        input.CreateUserName = CurUserName;
+        // The checks and the bill number drawn in OnBeforeAdd share the transaction of the insert.
         var uow = Rep.RootContext.CreateContext(Rep.Context.Ado.IsNoTran());
         try
         {
+            OnBeforeAdd(input);
+            input.Id = input.Id == 0 ? YitIdHelper.NextId() : input.Id;
+            input.CreateTime = DateTime.Now;
+            input.CreateUserId = CurUserId;
+            input.CreateUserName = CurUserName;
             await Rep.InsertAsync(input);
             await InsertChildrenAsync(input, input.Id);
             uow.Commit();
@@ -53,13 +54,13 @@ public abstract class LanvirexBaseService<T> where T : EntityBase, new()
     [HttpPost("update")]
     public virtual async Task UpdateAsync(T input)
     {
-        OnBeforeUpdate(input);
-        input.UpdateTime = DateTime.Now;
-        input.UpdateUserId = CurUserId;
-        input.UpdateUserName = CurUserName;
         var uow = Rep.RootContext.CreateContext(Rep.Context.Ado.IsNoTran());
         try
         {
+            OnBeforeUpdate(input);
+            input.UpdateTime = DateTime.Now;
+            input.UpdateUserId = CurUserId;
+            input.UpdateUserName = CurUserName;
             await Rep.Context.Updateable(input).IgnoreColumns(u => new { u.CreateTime, u.CreateUserId, u.CreateUserName }).ExecuteCommandAsync();
             await DeleteChildrenAsync(typeof(T), input.Id);
             await InsertChildrenAsync(input, input.Id);

@@ -73,14 +73,14 @@ namespace SqlSugar
 
         public static ObjectQueryable QueryableByObject(this ISqlSugarClient db, Type entityType)
             => new(typeof(ISqlSugarClient).GetMethods().First(u => u.Name == nameof(ISqlSugarClient.Queryable) && u.IsGenericMethod && u.GetGenericArguments().Length == 1 && u.GetParameters().Length == 0)
-                .MakeGenericMethod(entityType).Invoke(db, null));
+                .MakeGenericMethod(entityType).Invoke(db, null), typeof(ISugarQueryable<>).MakeGenericType(entityType));
 
-        public class ObjectQueryable(object queryable)
+        public class ObjectQueryable(object queryable, Type queryableType)
         {
             public ObjectQueryable Where(string whereString, object parameters)
-                => new(queryable.GetType().GetMethod(nameof(Where), [typeof(string), typeof(object)]).Invoke(queryable, [whereString, parameters]));
+                => new(queryableType.GetMethod(nameof(Where), [typeof(string), typeof(object)]).Invoke(queryable, [whereString, parameters]), queryableType);
 
-            public object First() => queryable.GetType().GetMethod(nameof(First), Type.EmptyTypes).Invoke(queryable, null);
+            public object First() => queryableType.GetMethod(nameof(First), Type.EmptyTypes).Invoke(queryable, null);
         }
     }
 }

@@ -53,6 +53,7 @@ namespace Furion
                 {
                     options.Conventions.Add(new DynamicApiConvention());
                     options.Filters.Add(new FriendlyExceptionFilter());
+                    options.SuppressImplicitRequiredAttributeForNonNullableReferenceTypes = true;
                 })
                 .ConfigureApplicationPartManager(manager =>
                 {
@@ -112,8 +113,19 @@ namespace Furion
         }
     }
 
-    internal class FriendlyExceptionFilter : IExceptionFilter
+    internal class FriendlyExceptionFilter : IExceptionFilter, IActionFilter
     {
+        /// <summary>A body or query that does not bind answers 400 with the binding errors.</summary>
+        public void OnActionExecuting(ActionExecutingContext context)
+        {
+            if (!context.ModelState.IsValid)
+                context.Result = new BadRequestObjectResult(context.ModelState);
+        }
+
+        public void OnActionExecuted(ActionExecutedContext context)
+        {
+        }
+
         public void OnException(ExceptionContext context)
         {
             if (context.Exception is not AppFriendlyException exception) return;
