@@ -22,6 +22,15 @@ public class App : WebApplicationFactory<Program>
 
     public SqlSugarRepository<T> Rep<T>() where T : class, new() => Services.GetRequiredService<SqlSugarRepository<T>>();
 
+    /// <summary>A client signed in through the header stand-in.</summary>
+    public HttpClient CreateClient(string userId, string? accountType = null)
+    {
+        var client = CreateClient();
+        client.DefaultRequestHeaders.Add("X-User-Id", userId);
+        if (accountType != null) client.DefaultRequestHeaders.Add("X-Account-Type", accountType);
+        return client;
+    }
+
     public async Task<T> PostAsync<T>(string url, object body)
     {
         var response = await CreateClient().PostAsJsonAsync(url, body);

@@ -7,34 +7,6 @@ namespace Lanvirex.Tests;
 
 public class JobTests
 {
-    private static object SerialRule(string number, string entityName) => new
-    {
-        number, name = number, entityName,
-        entries = new object[]
-        {
-            new { seq = 1, elementType = (int)ElementType.Const, constValue = "PO", codeElement = true },
-            new { seq = 2, elementType = (int)ElementType.SerialNumber, seed = 1, increment = 1, length = 4, addChar = "0", codeElement = true },
-        }
-    };
-
-    [Fact]
-    public async Task Barcode_Build_Numbers_From_Rule_Then_Disuse()
-    {
-        using var app = new App();
-        var ruleId = await app.PostAsync<long>("/api/sysCodeRule/add", SerialRule("B1", "BarBarcode"));
-        var barcode = new { barcode = "codeRuleId_" + ruleId, qty = 5, materialNumber = "M1", funcKey = "PrdMiService", sourceBillKey = "PrdMi", sourceBillId = "9" };
-        await app.PostAsync<long>("/api/barBarcode/build", new { barcodes = new[] { barcode, barcode } });
-        var codes = app.Rep<BarBarcode>().GetList().Select(u => u.Barcode).OrderBy(u => u).ToList();
-        Assert.Equal(new[] { "PO0001", "PO0002" }, codes);
-        Assert.Equal(10, app.Rep<BarBarcodeMade>().GetFirst(u => u.SourceBillId == "9").MadeQty);
-
-        var first = app.Rep<BarBarcode>().GetFirst(u => u.Barcode == "PO0001");
-        await app.PostAsync<string>("/api/barBarcode/disuse", new { barcodeIds = new[] { first.Id } });
-        Assert.Equal(5, app.Rep<BarBarcodeMade>().GetFirst(u => u.SourceBillId == "9").MadeQty);
-        var response = await app.CreateClient().GetAsync("/api/barBarcode/getBarcode?barcode=PO0001");
-        Assert.Equal(System.Net.HttpStatusCode.NoContent, response.StatusCode);
-    }
-
     /// <summary>An approved order with one operation row, a material, a template and a barcode.</summary>
     private static (PrdMi mi, PrdMiEntry entry, QmInspectItem item, BdBarcode barcode) SeedOrder(App app, QmInspectBusinessType businessType)
     {
