@@ -312,8 +312,7 @@
           }
           else if (entity.SrcBillKey == nameof(StkReceive))
           {
-              // Only approval has a branch for StkReceive; the reversal path refreshes PrdMi,
-              // StkInNotice and StkOutNotice sources only.
+              // 采购收料-检验来源单据状态信息
               this.ReceiveService.RefreshStatus(new List<long> { entity.SrcBillId!.Value });
           }
           else if (entity.SrcBillKey == nameof(StkOutNotice))
@@ -371,6 +370,10 @@
           {
               // 采购入库通知-检验来源单据状态信息
               this.InNoticeService.RefreshStatus(new List<long> { entity.SrcBillId!.Value });
+          }
+          else if (entity.SrcBillKey == nameof(StkReceive))
+          {
+              this.ReceiveService.RefreshStatus(new List<long> { entity.SrcBillId!.Value });
           }
           else if (entity.SrcBillKey == nameof(StkOutNotice))
           {

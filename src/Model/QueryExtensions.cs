@@ -6,18 +6,24 @@ namespace Lanvirex.Core.Extension
 {
     public static class QueryExtensions
     {
-        /// <summary>Includes every navigation of T; isDeep also the navigations of those.</summary>
+        /// <summary>Includes every navigation of T; isDeep also the navigations below those, at every level.</summary>
         public static ISugarQueryable<T> IncludeNavCol<T>(this ISugarQueryable<T> query, bool isDeep = false)
         {
-            foreach (var nav in NavProperties(typeof(T)))
-            {
-                var subNavs = isDeep ? NavProperties(NavTargetType(nav)).ToList() : new List<PropertyInfo>();
-                if (subNavs.Count == 0)
-                    query = Include(query, nav);
-                foreach (var subNav in subNavs)
-                    query = Include(query, nav, subNav);
-            }
+            foreach (var chain in NavChains(typeof(T), isDeep))
+                query = Include(query, chain);
             return query;
+        }
+
+        private static IEnumerable<PropertyInfo[]> NavChains(Type type, bool isDeep)
+        {
+            foreach (var nav in NavProperties(type))
+            {
+                var subChains = isDeep ? NavChains(NavTargetType(nav), true).ToList() : new List<PropertyInfo[]>();
+                if (subChains.Count == 0)
+                    yield return new[] { nav };
+                foreach (var subChain in subChains)
+                    yield return subChain.Prepend(nav).ToArray();
+            }
         }
 
         private static IEnumerable<PropertyInfo> NavProperties(Type type)
