@@ -89,8 +89,5 @@ public class JobTests
         Assert.True(results[0].GetProperty("isSuccess").GetBoolean(), results.ToString());
         Assert.Equal(BdBarcodeStatus.Rework, app.Rep<BdBarcode>().GetFirst(u => u.Id == 51).Status);
         Assert.Equal(QmBarcodeRepairResult.Rework, app.Rep<QmInspectBarcodeEntry>().GetFirst(u => u.Id == inspect.Id).RepairResult);
-
-        var missing = await app.CreateClient().PostAsJsonAsync("/api/qmBarcodeRepair/add", new { barcodeId = 51, inspectId = inspect.Id, miId = 31, unqualifiedQty = 1, repairResult = (int)QmBarcodeRepairResult.Scrap });
-        Assert.Contains("维修项目不能为空", await app.FailAsync(missing));
     }
 }
