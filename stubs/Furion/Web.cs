@@ -128,8 +128,9 @@ namespace Furion
 
         public void OnException(ExceptionContext context)
         {
-            if (context.Exception is not AppFriendlyException exception) return;
-            context.Result = new ContentResult { StatusCode = StatusCodes.Status400BadRequest, Content = exception.Message, ContentType = "text/plain; charset=utf-8" };
+            // Friendly errors and argument errors reach the caller as 400 with their message.
+            if (context.Exception is not (AppFriendlyException or ArgumentException)) return;
+            context.Result = new ContentResult { StatusCode = StatusCodes.Status400BadRequest, Content = context.Exception.Message, ContentType = "text/plain; charset=utf-8" };
             context.ExceptionHandled = true;
         }
     }
