@@ -817,6 +817,12 @@ public class QmInspectDeskService : IDynamicApiController
             return false;
         }).ToList();
 
+        // No stock at the barcode's position rejects the scan as well.
+        if (invs.Count == 0)
+        {
+            throw Oops.Bah(L.Text["{0} 不是条码", scanCode].Value);
+        }
+
         // The scanned barcode's details are attached to the first remaining stock record.
         if (barcodeInfoList.Count > 0)
         {
@@ -1341,10 +1347,9 @@ public class QmInspectDeskService : IDynamicApiController
             {
                 throw Oops.Bah(L.Text["条码：{0} 非待检状态", barcode.Barcode].Value);
             }
-            // The bill is always the barcode's source bill, while the row still prefers the last
-            // executing row. Example: SrcBillId 300, LastExecBillId 400 and LastExecBillEntryId
-            // 901 give bill 300 and row 901, so a result exists only if row 901 is on notice 300.
-            billId = barcode.SrcBillId;
+            // Bill and row both prefer the last executing bill, else the source bill. Example:
+            // SrcBillId 300, LastExecBillId 400 and LastExecBillEntryId 901 give bill 400, row 901.
+            billId = barcode.LastExecBillId ?? barcode.SrcBillId;
             billEntryId = barcode.LastExecBillEntryId ?? barcode.SrcBillEntryId;
             barcodeInfoList.Add(new QmInspectDeskBarcodeInfo
             {

@@ -928,11 +928,6 @@ namespace Lanvirex.Application
             {
                 codeRuleEntry.Id = 0;
                 codeRuleEntry.EntryId = 0;
-
-                // Element names and properties are cleared, so field and base-data entries must be
-                // picked again before the copy passes validation.
-                codeRuleEntry.ElementName = null;
-                codeRuleEntry.ElementProperty = null;
             }
 
             return codeRule;

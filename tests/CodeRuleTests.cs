@@ -65,7 +65,7 @@ public class CodeRuleTests
     }
 
     [Fact]
-    public async Task CopyForEdit_Clears_Ids_Number_And_Element_Names()
+    public async Task CopyForEdit_Clears_Ids_And_Number_But_Keeps_Element_Settings()
     {
         using var app = new App();
         var id = await AddRule(app, Rule("R1", "QmInspect", Entry(1, ElementType.Name, elementName: "InspectType")));
@@ -75,7 +75,7 @@ public class CodeRuleTests
         Assert.Equal("R1名", copy.GetProperty("name").GetString());
         var entry = copy.GetProperty("entries")[0];
         Assert.Equal(0, entry.GetProperty("entryId").GetInt64());
-        Assert.Equal(JsonValueKind.Null, entry.GetProperty("elementName").ValueKind);
+        Assert.Equal("InspectType", entry.GetProperty("elementName").GetString());
         Assert.Equal("R1", app.Rep<SysCodeRule>().GetById(id).Number);
     }
 

@@ -127,6 +127,8 @@ public class DeskTests
         Assert.Equal("PrdMi", (await Get(app, "productScanCode?scanCode=MI001"))[0].GetProperty("billKey").GetString());
         foreach (var kind in new[] { "product", "receive", "shipment" })
             Assert.Equal("条码：DONE1 非待检状态", await GetFail(app, $"{kind}ScanCode?scanCode=DONE1"));
+        app.Rep<BdBarcode>().Insert(new BdBarcode { Id = 58, Barcode = "OUT2", MaterialId = 11, Qty = 1, SrcBillKey = "StkOutNotice", SrcBillId = 300, SrcBillEntryId = 3001, LastExecBillId = 73, LastExecBillEntryId = 731 });
+        Assert.Equal(731, (await Get(app, "shipmentScanCode?scanCode=OUT2"))[0].GetProperty("billEntryId").GetInt64());
     }
 
     [Fact]
@@ -136,6 +138,8 @@ public class DeskTests
         var stock = await Get(app, "inventoryScanCode?scanCode=INV1");
         Assert.Equal(81, stock.EnumerateArray().Single().GetProperty("invId").GetInt64());
         Assert.Equal("XX 找不到条码", await GetFail(app, "inventoryScanCode?scanCode=XX"));
+        app.Rep<BdBarcode>().Insert(new BdBarcode { Id = 59, Barcode = "INV2", MaterialId = 11, Qty = 1, BatchNo = "B9", WarehouseId = 1, WhAreaId = 2 });
+        Assert.Equal("INV2 不是条码", await GetFail(app, "inventoryScanCode?scanCode=INV2"));
     }
 
     private static object Submit(object bill, long barcodeId, QmInspectResult result, QmInspectHandle handle)
