@@ -4,6 +4,9 @@ using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.DependencyInjection;
 
+// The program keeps one root provider per process (App.RootServices), so each test's program runs alone.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Lanvirex.Tests;
 
 /// <summary>The program on a fresh temporary SQLite file.</summary>
