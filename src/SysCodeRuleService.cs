@@ -347,15 +347,14 @@ namespace Lanvirex.Application
             var sb = new StringBuilder();
             // Example: Const "PO", a Name entry with value "abc" and format U, and serial 7 with
             // Length 4 and AddChar "0" join to "POABC0007".
-            foreach (var codeOnlyBy in stringEntries)
+            foreach (var stringEntry in stringEntries)
             {
-                object objVal;
-                var val = GetElementValue(codeRule, codeOnlyBy, refData, codeOnlyBys, isExample, out objVal, specifiedSerialNo);
+                var val = GetElementValue(codeRule, stringEntry, refData, codeOnlyBys, isExample, out var objVal, specifiedSerialNo);
                 sb.Append(val);
 
                 // Keeps both the raw and the formatted serial for callers; validation allows only
                 // one serial entry, so only one entry sets these.
-                if (codeOnlyBy.ElementType == Lanvirex.Core.Enum.ElementType.SerialNumber)
+                if (stringEntry.ElementType == ElementType.SerialNumber)
                 {
                     result.SerialNo = Convert.ToDecimal(objVal);
                     result.FormatSerialNo = val;
@@ -433,8 +432,7 @@ namespace Lanvirex.Application
             }
 
             // 对值进行格式化
-            string val;
-            val = FormatValue(objValue, entry.Format);
+            string val = FormatValue(objValue, entry.Format);
 
             // An empty formatted value, including one from a null field, is replaced by ReChar
             // when set, and then neither padding nor cutting applies.
@@ -550,7 +548,7 @@ namespace Lanvirex.Application
             // Key parts get the same formatting, padding and replacement as in the code.
             // Validation forbids a serial entry from being CodeOnlyBy, so these calls do not reach
             // the serial branch and the null list goes unused.
-            var codeOnlyByValue = string.Join("", codeOnlyByList.Select(u => { object objVal; return GetElementValue(codeRule, u, refData, null, false, out objVal); }));
+            var codeOnlyByValue = string.Join("", codeOnlyByList.Select(u => GetElementValue(codeRule, u, refData, null, false, out _)));
             var tenantId = GetTenantId() ?? 0;
             // 开启内部事务
             var uow = Rep.RootContext.CreateContext(Rep.Context.Ado.IsNoTran());
@@ -635,23 +633,19 @@ namespace Lanvirex.Application
             switch(format)
             {
                 case "{0:U}":
-                    val = value == null ? null : value.ToString();
-                    if (val == null) val = "";
+                    val = value?.ToString() ?? "";
                     return val.ToUpper();
                 case "{0:L}":
-                    val = value == null ? null : value.ToString();
-                    if (val == null) val = "";
+                    val = value?.ToString() ?? "";
                     return val.ToLower();
                 case "{0:Z}":
-                    val = value == null ? null : value.ToString();
-                    if (val == null) val = "";
+                    val = value?.ToString() ?? "";
                     // Example: 35 gives "Z" and 36 gives "10"; text that does not parse as a long,
                     // such as "A1", comes back unchanged.
-                    return long.TryParse(val, out long numZ) ? To36(numZ) : (value == null ? null : value.ToString()) ?? "";
+                    return long.TryParse(val, out long numZ) ? To36(numZ) : value?.ToString() ?? "";
                 case "{0:z}":
-                    val = value == null ? null : value.ToString();
-                    if (val == null) val = "";
-                    return long.TryParse(val, out long numz) ? To36(numz, false) : (value == null ? null : value.ToString()) ?? "";
+                    val = value?.ToString() ?? "";
+                    return long.TryParse(val, out long numz) ? To36(numz, false) : value?.ToString() ?? "";
                 case "{0:DOY}":
                     switch (value)
                     {
@@ -806,12 +800,12 @@ namespace Lanvirex.Application
             // Validated once here; each per-record call below skips validation.
             EntriesDataValidate(entries);
 
-            var isBy = entries.Where(u => u.CodeOnlyBy).ToList();
-            var entryByNumber = entries.FirstOrDefault(u => u.ElementType == ElementType.SerialNumber);
+            var codeOnlyBys = entries.Where(u => u.CodeOnlyBy).ToList();
+            var serialNumberEntry = entries.FirstOrDefault(u => u.ElementType == ElementType.SerialNumber);
             var retDict = new Dictionary<object, SysCodeRuleGenerateInfo>();
 
             // 没有流水号，直接逐条生成编码
-            if (entryByNumber == null)
+            if (serialNumberEntry == null)
             {
                 // Without a serial entry no counter is involved and each record is built on its
                 // own.
@@ -831,7 +825,7 @@ namespace Lanvirex.Application
             var groupedByValue = new Dictionary<string, List<object?>>();
             foreach (var refData in refDataList)
             {
-                var codeOnlyByValue = string.Join("", isBy.Select(u => { object objVal; return GetElementValue(codeRule, u, refData, null, false, out objVal); }));
+                var codeOnlyByValue = string.Join("", codeOnlyBys.Select(u => GetElementValue(codeRule, u, refData, null, false, out _)));
                 if (!groupedByValue.ContainsKey(codeOnlyByValue))
                 {
                     groupedByValue[codeOnlyByValue] = new List<object?>();
@@ -857,21 +851,21 @@ namespace Lanvirex.Application
                     // the stored value minus the block plus one step. Example: stored 10,
                     // increment 2, three records: the row becomes 16 and the first is 16 - 6 + 2 =
                     // 12, giving 12, 14, 16.
-                    if (_serialRep.AsUpdateable().SetColumns(u => u.CurNumber == u.CurNumber + entryByNumber.Increment * numberOfIds).Where(u => u.CodeRuleId == codeRule.Id && u.ByValue == byValue && u.TenantId == tenantId).ExecuteCommandHasChange())
+                    if (_serialRep.AsUpdateable().SetColumns(u => u.CurNumber == u.CurNumber + serialNumberEntry.Increment * numberOfIds).Where(u => u.CodeRuleId == codeRule.Id && u.ByValue == byValue && u.TenantId == tenantId).ExecuteCommandHasChange())
                     {
-                        curNumber = (int)(_serialRep.GetFirst(u => u.CodeRuleId == codeRule.Id && u.ByValue == byValue && u.TenantId == tenantId).CurNumber - entryByNumber.Increment * numberOfIds + entryByNumber.Increment);
+                        curNumber = (int)(_serialRep.GetFirst(u => u.CodeRuleId == codeRule.Id && u.ByValue == byValue && u.TenantId == tenantId).CurNumber - serialNumberEntry.Increment * numberOfIds + serialNumberEntry.Increment);
                     }
                     else
                     {
                         // With no row yet the block starts at seed and the row stores the last
                         // number handed out. Example: seed 1, increment 1, four records store 4
                         // and get 1 to 4, as four single calls would.
-                        curNumber = entryByNumber.Seed;
+                        curNumber = serialNumberEntry.Seed;
                         var codeRuleSerial = new SysCodeRuleSerial
                         {
                             CodeRuleId = codeRule.Id,
                             ByValue = byValue,
-                            CurNumber = entryByNumber.Seed + entryByNumber.Increment * (numberOfIds - 1),
+                            CurNumber = serialNumberEntry.Seed + serialNumberEntry.Increment * (numberOfIds - 1),
                             TenantId = tenantId
                         };
                         _serialRep.Insert(codeRuleSerial);
@@ -884,7 +878,7 @@ namespace Lanvirex.Application
                         // The i-th record of the group gets curNumber plus i steps, passed as
                         // specifiedSerialNo so GetElementValue uses it instead of drawing from the
                         // counter.
-                        var newSerialNo = (int)(curNumber + entryByNumber.Increment * i);
+                        var newSerialNo = curNumber + serialNumberEntry.Increment * i;
 
                         var info = GenerateNoReturnInfo(codeRule, refData, false, newSerialNo, true);
                         retDict[refData] = info;
