@@ -361,20 +361,20 @@ public class BarBarcodeService : LanvirexBaseService<BarBarcode>, IDynamicApiCon
     [NonAction]
     public async Task CreateOrUpdateMadeQtyAsync(IList<BarBarcode> barcodes, bool isAdd)
     {
-        foreach (var groupCount in barcodes
+        foreach (var sourceLineGroup in barcodes
             .Where(u => !string.IsNullOrEmpty(u.SourceBillKey) && !string.IsNullOrEmpty(u.SourceBillId))
             .GroupBy(u => new { u.FuncKey, u.SourceBillKey, u.SourceBillId, u.SourceBillEntryId }, u => u))
         {
-            var madeQty = await MadeRep.GetFirstAsync(u => u.FuncKey == groupCount.Key.FuncKey && u.SourceBillKey == groupCount.Key.SourceBillKey && u.SourceBillId == groupCount.Key.SourceBillId && u.SourceBillEntryId == groupCount.Key.SourceBillEntryId);
+            var madeQty = await MadeRep.GetFirstAsync(u => u.FuncKey == sourceLineGroup.Key.FuncKey && u.SourceBillKey == sourceLineGroup.Key.SourceBillKey && u.SourceBillId == sourceLineGroup.Key.SourceBillId && u.SourceBillEntryId == sourceLineGroup.Key.SourceBillEntryId);
             if (madeQty == null)
             {
                 madeQty = new BarBarcodeMade
                 {
-                    FuncKey = groupCount.Key.FuncKey,
-                    SourceBillKey = groupCount.Key.SourceBillKey,
-                    SourceBillId = groupCount.Key.SourceBillId,
-                    SourceBillEntryId = groupCount.Key.SourceBillEntryId,
-                    MadeQty = groupCount.Sum(u => u.Qty),
+                    FuncKey = sourceLineGroup.Key.FuncKey,
+                    SourceBillKey = sourceLineGroup.Key.SourceBillKey,
+                    SourceBillId = sourceLineGroup.Key.SourceBillId,
+                    SourceBillEntryId = sourceLineGroup.Key.SourceBillEntryId,
+                    MadeQty = sourceLineGroup.Sum(u => u.Qty),
                 };
 
                 await MadeRep.InsertAsync(madeQty);
@@ -383,11 +383,11 @@ public class BarBarcodeService : LanvirexBaseService<BarBarcode>, IDynamicApiCon
             {
                 if (isAdd)
                 {
-                    madeQty.MadeQty += groupCount.Sum(u => u.Qty);
+                    madeQty.MadeQty += sourceLineGroup.Sum(u => u.Qty);
                 }
                 else
                 {
-                    madeQty.MadeQty -= groupCount.Sum(u => u.Qty);
+                    madeQty.MadeQty -= sourceLineGroup.Sum(u => u.Qty);
                 }
                 await MadeRep.UpdateAsync(madeQty);
             }
@@ -446,7 +446,7 @@ public class BarBarcodeService : LanvirexBaseService<BarBarcode>, IDynamicApiCon
 
             foreach (var item in barcodes)
             {
-                var codeRuleRecordFlag = new List<KeyValuePair<string, long>>();
+                var usedCodeRules = new List<KeyValuePair<string, long>>();
                 foreach (var property in properties)
                 {
                     string value = property.GetValue(item)?.ToString() ?? "";
@@ -464,22 +464,22 @@ public class BarBarcodeService : LanvirexBaseService<BarBarcode>, IDynamicApiCon
                         var codeRuleRecord = await codeRuleService.GetAsync(new IdInput() { Id = codeRuleId, }) ?? throw new NotImplementedException($"条码规则id：{codeRuleId} 不存在");
                         _codeRules[codeRuleId] = codeRuleRecord;
                     }
-                    codeRuleRecordFlag.Add(new KeyValuePair<string, long>(property.Name, codeRuleId));
+                    usedCodeRules.Add(new KeyValuePair<string, long>(property.Name, codeRuleId));
                     if (!codeRuleProps.ContainsKey(codeRuleId))
                         codeRuleProps[codeRuleId] = [];
                     var existingCodeRuleProps = codeRuleProps[codeRuleId].FirstOrDefault(g => g.propName == property.Name);
                     // FirstOrDefault on the tuple list returns a tuple with both fields null when
                     // no entry for this property exists yet.
-                    if (existingCodeRuleProps.Item1 is null && existingCodeRuleProps.Item2 is null)
+                    if (existingCodeRuleProps.propName is null && existingCodeRuleProps.seqList is null)
                     {
                         // The tuple holds a reference to its list, so adding to the local copy
                         // below also adds to the entry stored in codeRuleProps.
                         existingCodeRuleProps = new(property.Name, []);
                         codeRuleProps[codeRuleId].Add(existingCodeRuleProps);
                     }
-                    existingCodeRuleProps.Item2.Add(item);
+                    existingCodeRuleProps.seqList.Add(item);
                 }
-                barcodeNoMap[item] = codeRuleRecordFlag;
+                barcodeNoMap[item] = usedCodeRules;
             }
 
             // 按 codeRuleId 批量生成
@@ -487,11 +487,11 @@ public class BarBarcodeService : LanvirexBaseService<BarBarcode>, IDynamicApiCon
             {
                 var codeRuleId = kvp.Key;
                 var codeRuleRecord = _codeRules[codeRuleId];
-                foreach (var (propName, seqSameRuleSequence) in kvp.Value)
+                foreach (var (propName, seqList) in kvp.Value)
                 {
                     // The result is keyed by the barcode objects passed in, and each generated
                     // value overwrites the placeholder in the same property.
-                    var resultDic = await codeRuleService.GenerateNoBatchAsync(codeRuleRecord, seqSameRuleSequence);
+                    var resultDic = await codeRuleService.GenerateNoBatchAsync(codeRuleRecord, seqList);
                     var property = properties.First(p => p.Name == propName);
                     foreach (var kv in resultDic)
                     {
@@ -504,12 +504,12 @@ public class BarBarcodeService : LanvirexBaseService<BarBarcode>, IDynamicApiCon
 
             foreach (var barcode in barcodes)
             {
-                var useCodeRule = barcodeNoMap[barcode];
+                var usedCodeRules = barcodeNoMap[barcode];
                 // UsedCodeRule is set only for barcodes that had a placeholder; others keep
                 // whatever value they carried.
-                if (useCodeRule.Count > 0)
+                if (usedCodeRules.Count > 0)
                 {
-                    barcode.UsedCodeRule = useCodeRule.ToJson();
+                    barcode.UsedCodeRule = usedCodeRules.ToJson();
                 }
             }
         }
@@ -534,9 +534,9 @@ public class BarBarcodeService : LanvirexBaseService<BarBarcode>, IDynamicApiCon
     public bool IsEnableCloudOrgFilter()
     {
         // The config read is awaited synchronously, and this runs on every paged query.
-        var bar_enable_cloud_org_filter = ConfigService.GetConfigValueByCode<bool>("bar_enable_cloud_org_filter").GetAwaiter().GetResult();
+        var enableCloudOrgFilter = ConfigService.GetConfigValueByCode<bool>("bar_enable_cloud_org_filter").GetAwaiter().GetResult();
         // Super and system administrators are never filtered, even when the setting is on.
-        return bar_enable_cloud_org_filter && !UserManager.SuperAdmin && !UserManager.SysAdmin;
+        return enableCloudOrgFilter && !UserManager.SuperAdmin && !UserManager.SysAdmin;
     }
 
     /// <summary>
