@@ -115,7 +115,7 @@ public class QmInspectDeskService : IDynamicApiController
         // Flattens the template into the desk result. Each child keeps its EntryId as
         // InspectItemEntryId, the key that BuildQmInspectEntries matches against and that
         // GetDefectReasonAndProcess takes as its query parameter.
-        var u = new QmInspectDeskInspectItemInfo
+        return new QmInspectDeskInspectItemInfo
         {
             InspectItemId = inspectItemRes.Id,
             InspectItemNumber = inspectItemRes.Number,
@@ -131,8 +131,6 @@ public class QmInspectDeskService : IDynamicApiController
                 IsSpecial = u.IsSpecial
             }).ToList()
         };
-
-        return u;
     }
 
     /// <summary>
@@ -272,7 +270,7 @@ public class QmInspectDeskService : IDynamicApiController
             long entryId = YitIdHelper.NextId();
             // Id holds the header id, and every child and grandchild row carries it as well, which
             // is how they are tied to one inspection.
-            var entry = new QmInspectEntry
+            return new QmInspectEntry
             {
                 EntryId = entryId,
                 Id = inspectId,
@@ -288,7 +286,7 @@ public class QmInspectDeskService : IDynamicApiController
                 InspectData5 = entryResult.InspectData5,
                 InspectFloatValue = inspectItemEntry.InspectFloatValue,
                 IsSpecial = inspectItemEntry.IsSpecial,
-                DefectEntries = entryResult.DefectProcesses?.GroupBy(process => process.DefectReasonId).Select((process, index2) =>
+                DefectEntries = entryResult.DefectProcesses?.GroupBy(process => process.DefectReasonId).Select((reasonGroup, defectIndex) =>
                 {
                     // The selected processes are grouped by reason: one defect row per distinct
                     // DefectReasonId, numbered from 1 in order of first appearance, each holding
@@ -297,21 +295,21 @@ public class QmInspectDeskService : IDynamicApiController
                     // row 2 for reason 8 with P2. This id is captured so the process rows'
                     // RelEntryId names their defect row. A null DefectProcesses leaves
                     // DefectEntries null.
-                    long itemEntryId = YitIdHelper.NextId();
+                    long defectEntryId = YitIdHelper.NextId();
                     return new QmInspectDefectEntry
                     {
-                        EntryId = itemEntryId,
+                        EntryId = defectEntryId,
                         Id = inspectId,
-                        Seq = index2 + 1,
+                        Seq = defectIndex + 1,
                         RelEntryId = entryId,
-                        DefectReasonId = process.Key,
+                        DefectReasonId = reasonGroup.Key,
                         Memo = null,
-                        DefectProcessEntries = process.Select((p, index3) => new QmInspectDefectProcessEntry
+                        DefectProcessEntries = reasonGroup.Select((p, processIndex) => new QmInspectDefectProcessEntry
                         {
                             EntryId = YitIdHelper.NextId(),
                             Id = inspectId,
-                            Seq = index3 + 1,
-                            RelEntryId = itemEntryId,
+                            Seq = processIndex + 1,
+                            RelEntryId = defectEntryId,
                             DefectProcessId = p.DefectProcessId,
                             DefectProcessNumber = p.DefectProcessNumber,
                             DefectProcessName = p.DefectProcessName,
@@ -320,7 +318,6 @@ public class QmInspectDeskService : IDynamicApiController
                     };
                 }).ToList()
             };
-            return entry;
         }).ToList();
         // ToList runs the projection immediately. A missing template child therefore throws inside
         // this call, and the ids are generated only once.
@@ -345,19 +342,15 @@ public class QmInspectDeskService : IDynamicApiController
 
         // One row per submitted barcode, with Seq from 1 in input order. Each row carries that
         // barcode's inspected and unqualified quantities and its chosen defect reason.
-        list.AddRange(barcodes.Select((b, index) =>
+        list.AddRange(barcodes.Select((b, index) => new QmInspectBarcodeEntry
         {
-            var entry = new QmInspectBarcodeEntry
-            {
-                EntryId = YitIdHelper.NextId(),
-                Id = inspectId,
-                Seq = index + 1,
-                BarcodeId = b.BarcodeId,
-                InspectQty = b.InspectQty,
-                UnqualifiedQty = b.UnqualifiedQty,
-                DefectReasonId = b.DefectReasonId,
-            };
-            return entry;
+            EntryId = YitIdHelper.NextId(),
+            Id = inspectId,
+            Seq = index + 1,
+            BarcodeId = b.BarcodeId,
+            InspectQty = b.InspectQty,
+            UnqualifiedQty = b.UnqualifiedQty,
+            DefectReasonId = b.DefectReasonId,
         }));
         return list;
     }
@@ -967,7 +960,7 @@ public class QmInspectDeskService : IDynamicApiController
         }
 
         // Flag for the production-order branch, looked up only when a barcode was scanned.
-        var isEnableBarcodeRepairDesk1 = barcodeInfoList.Count > 0 && _inspectService.GetIsEnableBarcodeRepairDesk(QmInspectBusinessType.ProductInspect, "PrdMi");
+        var isEnableMiBarcodeRepairDesk = barcodeInfoList.Count > 0 && _inspectService.GetIsEnableBarcodeRepairDesk(QmInspectBusinessType.ProductInspect, "PrdMi");
         // Tries production orders at header level first. There is no row join, so BillEntryId
         // stays unset and one result per matching approved order comes back with the order
         // quantity. A barcode restricts the search by order id only.
@@ -986,7 +979,7 @@ public class QmInspectDeskService : IDynamicApiController
                 MaterialNumber = t2.Number, // 物料编码
                 MaterialName = t2.Name, // 物料名称
                 MaterialSpecification = t2.Specification, // 规格型号
-                IsEnableBarcodeRepairDesk = isEnableBarcodeRepairDesk1
+                IsEnableBarcodeRepairDesk = isEnableMiBarcodeRepairDesk
             }).ToListAsync();
 
         // Only when no order matched is the same scan retried against approved inbound notices, at
@@ -995,7 +988,7 @@ public class QmInspectDeskService : IDynamicApiController
         // notice id and row id.
         if (entries.Count == 0)
         {
-            var isEnableBarcodeRepairDesk2 = barcodeInfoList.Count > 0 && _inspectService.GetIsEnableBarcodeRepairDesk(QmInspectBusinessType.ProductInspect, "StkInNotice");
+            var isEnableInNoticeBarcodeRepairDesk = barcodeInfoList.Count > 0 && _inspectService.GetIsEnableBarcodeRepairDesk(QmInspectBusinessType.ProductInspect, "StkInNotice");
             entries = await _inspectRep.Change<StkInNotice>().AsQueryable()
              .LeftJoin<StkInNoticeEntry>((t1, t2) => t1.Id == t2.Id)
              .LeftJoin<BdMaterial>((t1, t2, t3) => t2.MaterialId == t3.Id)
@@ -1013,7 +1006,7 @@ public class QmInspectDeskService : IDynamicApiController
                  MaterialNumber = t3.Number, // 物料编码
                  MaterialName = t3.Name, // 物料名称
                  MaterialSpecification = t3.Specification, // 规格型号
-                 IsEnableBarcodeRepairDesk = isEnableBarcodeRepairDesk2
+                 IsEnableBarcodeRepairDesk = isEnableInNoticeBarcodeRepairDesk
              })
              .ToListAsync();
         }
