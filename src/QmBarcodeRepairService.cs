@@ -173,11 +173,11 @@ public class QmBarcodeRepairService : QmBaseBillService<QmBarcodeRepair>, IDynam
         var inspectRep = Rep.Change<QmInspectBarcodeEntry>();
         // Finds the inspection barcode entry by the repair's InspectId and BarcodeId. If none
         // matches, the write-back is skipped and approval continues.
-        var barcode = inspectRep.GetFirst(u => u.Id == entity.InspectId && u.BarcodeId == entity.BarcodeId);
-        if (barcode != null)
+        var barcodeEntry = inspectRep.GetFirst(u => u.Id == entity.InspectId && u.BarcodeId == entity.BarcodeId);
+        if (barcodeEntry != null)
         {
-            barcode.RepairResult = entity.RepairResult;
-            inspectRep.Update(barcode);
+            barcodeEntry.RepairResult = entity.RepairResult;
+            inspectRep.Update(barcodeEntry);
         }
 
         // Refreshes the status of the single MiId after all the writes above.
@@ -197,13 +197,13 @@ public class QmBarcodeRepairService : QmBaseBillService<QmBarcodeRepair>, IDynam
 
         // 清除检验条码明细的维修结果
         var inspectRep = Rep.Change<QmInspectBarcodeEntry>();
-        var barcode = inspectRep.GetFirst(u => u.Id == entity.InspectId && u.BarcodeId == entity.BarcodeId);
-        if (barcode != null)
+        var barcodeEntry = inspectRep.GetFirst(u => u.Id == entity.InspectId && u.BarcodeId == entity.BarcodeId);
+        if (barcodeEntry != null)
         {
             // Setting the result to null leaves the inspection entry without a repair result
             // again.
-            barcode.RepairResult = null;
-            inspectRep.Update(barcode);
+            barcodeEntry.RepairResult = null;
+            inspectRep.Update(barcodeEntry);
         }
 
         MiService.RefreshStatus(new List<long>() { entity.MiId });
